@@ -1,0 +1,110 @@
+using System;
+using Melvitia.GUICompoment.MVVMCommon;
+using Microsoft.Win32;
+
+namespace Melvitia.Setup.VM.Pages
+{
+    public class PrerequisitiesVM : WizardPageVM
+    {
+        bool isNetFw40;
+        string netFw40Task = Setup.LocalStr.NETFramework40;
+        
+        public PrerequisitiesVM(Setup.VM.Pages.MainWindowVM mainWindowVM)
+            : base(mainWindowVM)
+        {
+            View = new Melvitia.Setup.Views.Pages.PrerequisitiesPageView();
+            View.DataContext = this;
+            InitCmds();
+        }
+
+        public override string PageTitle { get { return Setup.LocalStr.Prerequisities; } }
+        public override bool CanMoveNext { get { return IsNetFw40; } }
+
+        public override void OnEnter()
+        {
+            try
+            {
+                IsNetFw40 = IsDotNet40OrHigherInstalled();
+            }
+            finally
+            {
+                Steps.Clear();
+                StepInfo si = new StepInfo()
+                {
+                    Task = NetFw40Task,
+                    Result = IsNetFw40 ? Setup.LocalStr.Installed : Setup.LocalStr.NotInstalled,
+                    SuccDone = IsNetFw40
+                };
+                Steps.Add(si);
+            }
+        }
+
+        public bool IsNetFw40
+        {
+            get { return isNetFw40; }
+            set
+            {
+                isNetFw40 = value;
+                OnPropertyChanged(nameof(IsNetFw40));
+                OnPropertyChanged(nameof(CanMoveNext));
+            }
+        }
+
+        public string NetFw40Task { get { return netFw40Task; } }
+
+        public RelayCommand InstallNetFw40Cmd { get; private set; }
+        public void InitCmds()
+        {
+            InstallNetFw40Cmd = new RelayCommand(delegate (object o)
+            {
+                DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(new InstallNetFw40Worker());
+            },
+              delegate (object o)
+              {
+                  return
+                      !mainWindowVM.IsBusy;
+              });
+        }
+
+        bool IsDotNet40OrHigherInstalled()
+        {
+            try
+            {
+                using (var ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4"))
+                    foreach (string versionKeyName in ndpKey.GetSubKeyNames())
+                    {
+                        try
+                        {
+                            using (var versionKey = ndpKey.OpenSubKey(versionKeyName))
+                            {
+                                var version = new Version((string)versionKey.GetValue("Version"));
+                                if (version.CompareTo(new Version(4, 0)) >= 0)
+                                {
+                                    return true;
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+                return false;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public override void RunAuto()
+        {
+            OnEnter();
+            if (!IsNetFw40)
+            {
+                InstallNetFw40Worker installNetFw40Worker = new InstallNetFw40Worker();
+                installNetFw40Worker.DoWorker(null, new System.ComponentModel.DoWorkEventArgs(this));
+                OnEnter();
+            }
+        }
+    }
+}

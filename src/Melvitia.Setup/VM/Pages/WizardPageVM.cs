@@ -1,0 +1,24 @@
+namespace Melvitia.Setup.VM.Pages
+{
+    public abstract class WizardPageVM : PageVMBase
+    {
+        public WizardPageVM(Setup.VM.Pages.MainWindowVM mainWindowVM)
+            : base(mainWindowVM)
+        {
+        }
+
+        public override bool MoveNextBtnVisible { get { return !mainWindowVM.AutoInProgress; } }
+        public override bool InterruptBtnVisible { get { return !mainWindowVM.AutoInProgress; } }
+
+        public override bool OnMoveNext(bool success)
+        {
+            mainWindowVM.Parameters.PageResults.Add(new Setup.VM.Pages.PageResult()
+            {
+                PageTitle = this.PageTitle,
+                Steps = this.Steps,
+                SuccDone = CanMoveNext && success
+            });
+            return true;
+        }
+    }
+}

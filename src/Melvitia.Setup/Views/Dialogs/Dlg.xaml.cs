@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Melvitia.Setup.Views.Dialogs
+{
+    /// <summary>
+    /// Interaction logic for Dlg.xaml
+    /// </summary>
+    public partial class Dlg : UserControl
+    {
+        public Dlg()
+        {
+            InitializeComponent();
+        }
+    }
+}

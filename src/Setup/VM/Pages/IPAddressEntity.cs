@@ -1,0 +1,7 @@
+namespace Melvitia.Setup.VM.Pages
+{
+    public class IPAddressEntity
+    {
+        public string Address { get; set; }
+    }
+}
