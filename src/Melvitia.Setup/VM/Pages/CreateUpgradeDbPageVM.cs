@@ -69,7 +69,7 @@ namespace Melvitia.Setup.VM.Pages
 
     public bool IsDbCreatedUpgraded { get { return isDbCreatedUpgraded; } set { isDbCreatedUpgraded = value; OnPropertyChanged("IsDbCreatedUpgraded"); UpdateDependedProperties(); } }
     public string DbCreatedUpgradeTask { get { return dbCreatedUpgradedTask; } }
-    public string DbCreatedUpgradedText { get { return dbCreatedUpgradedText; } set { dbCreatedUpgradedText = value; OnPropertyChanged("DbCreatedText"); } }
+    public string DbCreatedUpgradedText { get { return dbCreatedUpgradedText; } set { dbCreatedUpgradedText = value; OnPropertyChanged("DbCreatedUpgradedText"); } }
     public bool CanCreateUpgradeDb { get { return !IsDbCreatedUpgraded && !DbExistsButProblemAndCanNotContinueWizard; } }
     public bool DbExistsButProblemAndCanNotContinueWizard
     {

@@ -6,8 +6,8 @@ namespace Melvitia.Setup.VM.Pages
 {
     public abstract class PageVMBase : Melvitia.GUICompoment.MVVMCommon.ViewModelBase
     {
-        public Setup.VM.Pages.MainWindowVM mainWindowVM;
-        public PageVMBase(Setup.VM.Pages.MainWindowVM mainWindowVM)
+        public Setup.VM.MainWindowVM mainWindowVM;
+        public PageVMBase(Setup.VM.MainWindowVM mainWindowVM)
         {
             this.mainWindowVM = mainWindowVM;
             Steps = new List<StepInfo>();

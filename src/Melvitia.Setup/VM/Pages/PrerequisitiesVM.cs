@@ -9,7 +9,7 @@ namespace Melvitia.Setup.VM.Pages
         bool isNetFw40;
         string netFw40Task = Setup.LocalStr.NETFramework40;
         
-        public PrerequisitiesVM(Setup.VM.Pages.MainWindowVM mainWindowVM)
+        public PrerequisitiesVM(Setup.VM.MainWindowVM mainWindowVM)
             : base(mainWindowVM)
         {
             View = new Melvitia.Setup.Views.Pages.PrerequisitiesPageView();

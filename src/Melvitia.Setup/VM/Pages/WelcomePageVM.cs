@@ -21,7 +21,7 @@ namespace Melvitia.Setup.VM.Pages
 
         WhatToDoEnum whatToDo;
 
-        public WelcomePageVM(Setup.VM.Pages.MainWindowVM mainWindowVM)
+        public WelcomePageVM(Setup.VM.MainWindowVM mainWindowVM)
             : base(mainWindowVM)
         {
             View = new Melvitia.Setup.Views.Pages.WelcomePageView();

@@ -2,7 +2,7 @@ namespace Melvitia.Setup.VM.Pages
 {
     public abstract class WizardPageVM : PageVMBase
     {
-        public WizardPageVM(Setup.VM.Pages.MainWindowVM mainWindowVM)
+        public WizardPageVM(Setup.VM.MainWindowVM mainWindowVM)
             : base(mainWindowVM)
         {
         }
@@ -12,7 +12,7 @@ namespace Melvitia.Setup.VM.Pages
 
         public override bool OnMoveNext(bool success)
         {
-            mainWindowVM.Parameters.PageResults.Add(new Setup.VM.Pages.PageResult()
+            mainWindowVM.Parameters.PageResults.Add(new Setup.VM.PageResult()
             {
                 PageTitle = this.PageTitle,
                 Steps = this.Steps,

@@ -11,6 +11,9 @@ namespace Melvitia.Setup.Views.Dialogs
         public Dlg()
         {
             InitializeComponent();
+            okBtn.Content = LocalStr.DLG_Ok;
+            yesBtn.Content = LocalStr.DLG_Yes;
+            noBtn.Content = LocalStr.DLG_No;
         }
     }
 }

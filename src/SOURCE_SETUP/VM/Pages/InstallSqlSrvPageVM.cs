@@ -2,7 +2,6 @@ using Melvitia.MelvitiaDatabase;
 using Melvitia.GUICompoment.MVVMCommon;
 using Melvitia.Setup.Common;
 using Melvitia.Setup.VM.Dialogs;
-using Melvitia.Setup.VM.Pages.Wiz;
 using Melvitia.Setup.Views.Pages;
 using Microsoft.Win32;
 using System;

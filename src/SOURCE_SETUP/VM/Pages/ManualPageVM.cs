@@ -1,6 +1,5 @@
 using Melvitia.GUICompoment.MVVMCommon;
 using Melvitia.Setup.Common;
-using Melvitia.Setup.VM.Pages.Wiz;
 using Melvitia.Setup.Views.Pages;
 using System.Diagnostics;
 using System.IO;

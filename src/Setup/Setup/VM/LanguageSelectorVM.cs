@@ -64,7 +64,7 @@ namespace Melvitia.Setup.VM
             }
         }
 
-        public RelayCommand CmdContinue { private get; set; }
+        public RelayCommand CmdContinue { get; set; }
 
         private void InitCmds()
         {

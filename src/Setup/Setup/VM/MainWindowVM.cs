@@ -101,7 +101,7 @@ namespace Melvitia.Setup.VM
                 switch (wpvm.WhatToDo)
                 {
                     case WelcomePageVM.WhatToDoEnum.FullAuto:
-                    case WelcomePageVM.WhatToDoEnum.Semi:
+                    case WelcomePageVM.WhatToDoEnum.AutoWithEnteringPwds:
                         {
                             if (wpvm.OnMoveNext(false))
                             {
@@ -126,7 +126,7 @@ namespace Melvitia.Setup.VM
                                         (CurrentPageVM as InitWizardPageVM).InitWizType = InitWizardPageVM.InitWizTypeEnum.GenPwdsAutomatically;
                                         Start(wpvm.WhatToDo == WelcomePageVM.WhatToDoEnum.FullAuto);
                                         break;
-                                    case WelcomePageVM.WhatToDoEnum.Semi:
+                                    case WelcomePageVM.WhatToDoEnum.AutoWithEnteringPwds:
                                         (CurrentPageVM as InitWizardPageVM).InitWizType = InitWizardPageVM.InitWizTypeEnum.EnterPasswords;
                                         break;
                                     default:

@@ -377,7 +377,7 @@ namespace Melvitia.Setup.VM.Pages
                 }
                 catch (Exception e)
                 {
-                    throw new Exception(string.Format(LocalStr.ConfiguringX1listeningportfailedX2, e.Message, svcFriendlyName));
+                    throw new Exception(string.Format(LocalStr.ConfiguringX1listeningportfailedX2, svcFriendlyName, e.Message));
                 }
             }
 
@@ -425,7 +425,7 @@ namespace Melvitia.Setup.VM.Pages
                 text = "";
                 try
                 {
-                    if (ServiceHelper.GetServiceState(svcProgName) != ServiceLib.ServiceState.Running)
+                    if (ServiceHelper.GetServiceState(svcProgName) != ServiceStateEnum.Running)
                     {
                         text =  LocalStr.NotStarted;
                         return false;

@@ -1,0 +1,21 @@
+using System.Data.Common;
+using System.Data.Entity;
+
+namespace Melvitia.MelvitiaDatabase
+{
+    /// <summary>
+    /// Entity Framework context of the Melvitia database.
+    /// </summary>
+    public class CdbContext : DbContext
+    {
+        static CdbContext()
+        {
+            System.Data.Entity.Database.SetInitializer<CdbContext>(null);
+        }
+
+        public CdbContext(DbConnection connection, bool contextOwnsConnection)
+            : base(connection, contextOwnsConnection)
+        {
+        }
+    }
+}

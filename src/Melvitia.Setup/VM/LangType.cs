@@ -1,0 +1,8 @@
+namespace Melvitia.Setup.VM
+{
+    public enum LangType
+    {
+        English,
+        Czech
+    }
+}
