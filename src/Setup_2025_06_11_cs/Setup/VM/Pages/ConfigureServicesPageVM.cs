@@ -372,7 +372,7 @@ namespace Melvitia.Setup.VM.Pages
                 {
                     using (RegistryKey k = rk.CreateSubKey(subKey))
                     {
-                        k.SetValue(key, newPort, RegistryValueKind.String);
+                        k.SetValue(key, newPort.ToString(), RegistryValueKind.String);
                     }
                 }
                 catch (Exception e)

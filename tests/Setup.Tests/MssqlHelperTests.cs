@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using Melvitia.Setup;
+using Melvitia.Setup.Common;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Setup.Tests
+{
+    public class MssqlHelperTests : IDisposable
+    {
+        private const string MSSQL_KEY = @"SOFTWARE\Microsoft\Microsoft SQL Server";
+        private const string REG_KEY_NAME = "MSSQL16.CDBSQLSERVER";
+        private readonly RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+
+        private void WriteInstance(string version, string tcpPort, string tcpDynamicPorts)
+        {
+            using (RegistryKey k = hklm.CreateSubKey(MSSQL_KEY + @"\Instance Names\SQL"))
+                k.SetValue("CDBSQLSERVER", REG_KEY_NAME);
+            using (RegistryKey k = hklm.CreateSubKey(MSSQL_KEY + @"\" + REG_KEY_NAME + @"\Setup"))
+                k.SetValue("Version", version);
+            using (RegistryKey k = hklm.CreateSubKey(MSSQL_KEY + @"\" + REG_KEY_NAME + @"\MSSQLServer\SuperSocketNetLib\Tcp"))
+            {
+                k.SetValue("Enabled", 1, RegistryValueKind.DWord);
+                k.SetValue("ListenOnAllIPs", 1, RegistryValueKind.DWord);
+            }
+            using (RegistryKey k = hklm.CreateSubKey(MSSQL_KEY + @"\" + REG_KEY_NAME + @"\MSSQLServer\SuperSocketNetLib\Tcp\IPAll"))
+            {
+                k.SetValue("TcpPort", tcpPort);
+                k.SetValue("TcpDynamicPorts", tcpDynamicPorts);
+            }
+        }
+
+        private static MssqlInstanceInfo ReadCdbInstance()
+        {
+            return MssqlHelper.GetInfoAboutAllLocalMssqlInstances().Single(x => x.Name == "CDBSQLSERVER");
+        }
+
+        public void Dispose()
+        {
+            hklm.DeleteSubKeyTree(MSSQL_KEY, false);
+            hklm.Dispose();
+        }
+
+        [Theory]
+        [InlineData("1433", "", PortTypeEnum.Normal, 1433)]
+        [InlineData("", "49700", PortTypeEnum.Dynamic, 49700)]
+        public void ReadsTheInstanceAsInstallSqlSrvPageConfiguresIt(string tcpPort, string tcpDynamicPorts, PortTypeEnum portType, int port)
+        {
+            WriteInstance("16.0.1000.6", tcpPort, tcpDynamicPorts);
+
+            MssqlInstanceInfo info = ReadCdbInstance();
+
+            Assert.Equal(REG_KEY_NAME, info.RegKeyName);
+            Assert.True(info.Is64Bit);
+            Assert.Equal("MSSQL$CDBSQLSERVER", info.ServiceProgName);
+            Assert.True(info.VerInfo.SupportedByCDB);
+            Assert.True(info.TcpEnabled);
+            Assert.True(info.ListenOnAllIPs);
+            Assert.Equal(portType, info.PortType);
+            Assert.Equal(port, info.Port);
+        }
+
+        [Fact]
+        public void UnsupportedOrUnreadableVersionIsNotSupportedByCdb()
+        {
+            WriteInstance("8.0.2039", "1433", "");
+            MssqlInstanceInfo tooOld = ReadCdbInstance();
+            WriteInstance("not a version", "1433", "");
+            MssqlInstanceInfo unreadable = ReadCdbInstance();
+
+            Assert.False(tooOld.VerInfo.SupportedByCDB);
+            Assert.Equal(LocalStr.SQLServerOlderThen2005NotSupported, tooOld.VerInfo.Text);
+            Assert.False(unreadable.VerInfo.SupportedByCDB);
+            Assert.Equal(LocalStr.UnableToParseMssqlVersion, unreadable.VerInfo.Text);
+        }
+    }
+}
