@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 
 namespace Melvitia.Setup.VM.Pages
@@ -30,6 +31,7 @@ namespace Melvitia.Setup.VM.Pages
             using (PdfDocument doc = new PdfDocument())
             {
                 doc.Info.Title = LocalStr.FRX_FMT_CDBOneClickInstallerReport;
+                GlobalFontSettings.UseWindowsFontsUnderWindows = true;
                 XFont font = new XFont(REPORT_FONT, 9);
                 XGraphics gfx = null;
                 double y = 0, width = 0, bottom = 0;
