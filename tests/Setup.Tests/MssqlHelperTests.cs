@@ -1,7 +1,10 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using Melvitia.Setup;
 using Melvitia.Setup.Common;
+using Melvitia.Setup.VM;
+using Melvitia.Setup.VM.Pages;
 using Microsoft.Win32;
 using Xunit;
 
@@ -59,6 +62,29 @@ namespace Setup.Tests
             Assert.True(info.ListenOnAllIPs);
             Assert.Equal(portType, info.PortType);
             Assert.Equal(port, info.Port);
+        }
+
+        [Fact]
+        public void SqlServerPageFindsTheInstanceAndAsksToConfigureItsTcpPort()
+        {
+            WriteInstance("16.0.1000.6", "", "49700");
+            MainWindowVM mw = PageVMs.MainWindowVM();
+            mw.InitPars.SaPwd = "Sa-pwd-1";
+            mw.InitPars.IsSet = true;
+            InstallSqlSrvPageVM page = PageVMs.Page<InstallSqlSrvPageVM>(mw);
+
+            new InstallSqlSrvPageVM.RecheckWorker().DoWorker(null, new DoWorkEventArgs(page));
+
+            Assert.True(page.IsCdbInstance);
+            Assert.Equal(LocalStr.Installed, page.CdbInstanceText);
+            Assert.False(page.IsTcpConfigured);
+            Assert.True(page.CanConfigureTcp);
+            Assert.Equal(LocalStr.Notconfigured, page.TcpConfiguredText);
+            Assert.Equal(LocalStr.WaitingforSQLServerTCPIPconfiguration, page.SaPwdKnownText);
+            Assert.True(mw.Parameters.CorrectCdbSqlServerInstanceFound);
+            Assert.Equal(49700, mw.Parameters.InstanceInfo.Port);
+            Assert.Equal("Sa-pwd-1", mw.Parameters.SaPwd);
+            Assert.Equal(new[] { true, false, false, false }, page.Steps.Select(x => x.SuccDone).ToArray());
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Melvitia.Setup.VM;
 
@@ -20,6 +21,7 @@ namespace Setup.Tests
         {
             T page = (T)FormatterServices.GetUninitializedObject(typeof(T));
             page.mainWindowVM = mw;
+            typeof(Melvitia.Setup.VM.Pages.PageVMBase).GetProperty(nameof(page.Steps)).SetValue(page, new List<StepInfo>());
             return page;
         }
     }
