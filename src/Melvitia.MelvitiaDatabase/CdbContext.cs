@@ -8,11 +8,6 @@ namespace Melvitia.MelvitiaDatabase
     /// </summary>
     public class CdbContext : DbContext
     {
-        static CdbContext()
-        {
-            System.Data.Entity.Database.SetInitializer<CdbContext>(null);
-        }
-
         public CdbContext(DbConnection connection, bool contextOwnsConnection)
             : base(connection, contextOwnsConnection)
         {

@@ -1,8 +1,10 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using Melvitia.Setup;
 using Melvitia.Setup.Common;
+using Melvitia.Setup.Rebranding;
 using Melvitia.Setup.VM;
 using Melvitia.Setup.VM.Pages;
 using Microsoft.Win32;
@@ -12,17 +14,29 @@ namespace Setup.Tests
 {
     public class WizardPagesTests
     {
-        [Fact]
-        public void LanguageSelectorOffersEnglishAndCzech()
+        [Theory]
+        [InlineData(null, new[] { LangType.English, LangType.Czech })]
+        [InlineData("dalrozo", new[] { LangType.English })]
+        public void LanguageSelectorOffersCzechToAllButDalrozo(string company, LangType[] languages)
         {
-            LanguageSelectorVM vm = new LanguageSelectorVM(null);
+            FieldInfo instance = typeof(Rebranding).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+            object old = instance.GetValue(null);
+            try
+            {
+                instance.SetValue(null, new Rebranding(company));
 
-            Assert.Equal(new[] { LangType.English, LangType.Czech }, vm.Languages.Select(x => x.LangType).ToArray());
-            Assert.Equal("cs", vm.Languages[1].CultureInfo.Name);
-            Assert.Equal("Continue", vm.BtnContinueText);
-            vm.SelectedLanguage = vm.Languages[1];
-            Assert.Equal("Pokračovat", vm.BtnContinueText);
-            Assert.NotNull(vm.CmdContinue);
+                LanguageSelectorVM vm = new LanguageSelectorVM(null);
+
+                Assert.Equal(languages, vm.Languages.Select(x => x.LangType).ToArray());
+                Assert.Equal("Continue", vm.BtnContinueText);
+                vm.SelectedLanguage = vm.Languages.Last();
+                Assert.Equal(company == null ? "Pokračovat" : "Continue", vm.BtnContinueText);
+                Assert.NotNull(vm.CmdContinue);
+            }
+            finally
+            {
+                instance.SetValue(null, old);
+            }
         }
 
         [Fact]

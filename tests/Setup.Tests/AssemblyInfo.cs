@@ -1,0 +1,2 @@
+// The tests share the registry and the branding singleton.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
