@@ -54,22 +54,17 @@ namespace Melvitia.Setup.Common
         public static void RemoveRule(string name)
         {
             dynamic rules = GetPolicy().Rules;
-            bool found = true;
-            while (found)
+            int count = 0;
+            foreach (dynamic rule in rules)
             {
-                found = false;
-                foreach (dynamic rule in rules)
+                if (rule.Name == name)
                 {
-                    if (rule.Name == name)
-                    {
-                        found = true;
-                        break;
-                    }
+                    count++;
                 }
-                if (found)
-                {
-                    rules.Remove(name);
-                }
+            }
+            for (int i = 0; i < count; i++)
+            {
+                rules.Remove(name);
             }
         }
     }
