@@ -1,6 +1,9 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Melvitia.Setup;
 using Melvitia.Setup.Common;
 using Melvitia.Setup.VM;
@@ -85,6 +88,36 @@ namespace Setup.Tests
             Assert.Equal(49700, mw.Parameters.InstanceInfo.Port);
             Assert.Equal("Sa-pwd-1", mw.Parameters.SaPwd);
             Assert.Equal(new[] { true, false, false, false }, page.Steps.Select(x => x.SuccDone).ToArray());
+        }
+
+        [Fact]
+        public void InstallerThatWritesMuchOutputIsWaitedForToTheEnd()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string installer = Path.Combine(dir, "SQLEXPR2022x64_ExpressAdv_ENU", "SETUP.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(installer));
+            File.WriteAllText(installer, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\nhead -c 200000 /dev/zero | tr '\\0' y >&2\nexit 3\n");
+            Process.Start("chmod", $"+x \"{installer}\"").WaitForExit();
+            string cwd = Environment.CurrentDirectory;
+            InstallSqlSrvPageVM.InstallMssqlServerWorker worker = new InstallSqlSrvPageVM.InstallMssqlServerWorker();
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                InstallSqlSrvPageVM page = PageVMs.Page<InstallSqlSrvPageVM>(PageVMs.MainWindowVM());
+                page.SaPwd = "Sa-pwd-1";
+
+                Task<Exception> run = Task.Run(() => Record.Exception(() => worker.DoWorker(null, new DoWorkEventArgs(page))));
+
+                Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the installer step hangs");
+                Assert.StartsWith(string.Format(LocalStr.FMT_InstallationwasnotcompletedExitcodeX1AditionalinfoX2, 3, ""), run.Result.Message);
+                Assert.Equal(200000, worker.Output.Length);
+                Assert.Equal(200000, worker.Error.Length);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

@@ -250,9 +250,10 @@ namespace Melvitia.Setup.VM.Pages {
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 })) {
-                    process.WaitForExit();
+                    System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
                     Output = process.StandardOutput.ReadToEnd();
-                    Error = process.StandardError.ReadToEnd();
+                    Error = error.Result;
+                    process.WaitForExit();
                     ExitCode = process.ExitCode;
                 }
 
