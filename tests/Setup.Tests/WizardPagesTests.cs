@@ -69,6 +69,17 @@ namespace Setup.Tests
         }
 
         [Fact]
+        public void DatalinkServiceIsControlledByItsServiceNameAndReportedByItsFriendlyName()
+        {
+            ConfigureServicesPageVM page = PageVMs.Page<ConfigureServicesPageVM>(PageVMs.MainWindowVM());
+
+            // This machine has no service control manager: the stop fails, naming the service as the user knows it.
+            Exception ex = Record.Exception(() => new ConfigureServicesPageVM.ConfigureDatalinkSvcWorker().DoWorker(null, new DoWorkEventArgs(page)));
+
+            Assert.StartsWith("Stop service 'DataLink Service' failed", ex.Message);
+        }
+
+        [Fact]
         public void DbManagerAndViewerGetTheirConnectionParameters()
         {
             MainWindowVM mw = PageVMs.MainWindowVM();

@@ -716,7 +716,7 @@ namespace Melvitia.Setup.VM.Pages
                 ConfigureServicesPageVM vm = (ConfigureServicesPageVM)e.Argument;
 
                 //stop
-                ServiceHelper.StartStopService("DataLink Service", "DataLinkSvc", ServiceControlEnum.Stop);
+                ServiceHelper.StartStopService("DataLinkSvc", "DataLink Service", ServiceControlEnum.Stop);
 
                 using (RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
@@ -747,7 +747,7 @@ namespace Melvitia.Setup.VM.Pages
                 }
 
                 //run
-                ServiceHelper.StartStopService("DataLink Service", "DataLinkSvc", ServiceControlEnum.Start);
+                ServiceHelper.StartStopService("DataLinkSvc", "DataLink Service", ServiceControlEnum.Start);
             }
         }
 
