@@ -208,15 +208,20 @@ namespace Melvitia.MelvitiaDatabase
         }
 
         /// <summary>
-        /// BACKUP DATABASE into file, reporting the server's percentage messages through progress.
+        /// BACKUP DATABASE into file, reporting the server's percentage messages through progress;
+        /// the errors, which then come as messages too, are thrown when it ends.
         /// </summary>
         public void BackupDatabase(string file, string databaseName, Action<double> progress)
         {
             using (SqlConnection conn = Open())
             {
+                StringBuilder errors = new StringBuilder();
                 conn.FireInfoMessageEventOnUserErrors = true;
                 conn.InfoMessage += (s, e) =>
                 {
+                    foreach (SqlError error in e.Errors)
+                        if (error.Class > 10)
+                            errors.AppendLine(error.Message);
                     Match m = Regex.Match(e.Message, @"^(\d+) percent");
                     if (m.Success)
                         progress(double.Parse(m.Groups[1].Value));
@@ -227,6 +232,8 @@ namespace Melvitia.MelvitiaDatabase
                     cmd.Parameters.AddWithValue("@file", file);
                     cmd.ExecuteNonQuery();
                 }
+                if (errors.Length > 0)
+                    throw new Exception(errors.ToString().TrimEnd());
             }
         }
 
