@@ -11,7 +11,7 @@ namespace Melvitia.Setup.VM.Dialogs
         string title;
         string title2;
         string text;
-        System.Windows.Controls.UserControl textView;
+        UserControl textView;
 
         public DlgVM(DlgTypeEnum dlgType, string title, string title2, string text)
         {
@@ -23,7 +23,7 @@ namespace Melvitia.Setup.VM.Dialogs
         }
 
         public DlgVM(DlgTypeEnum dlgType, string title, string text) : this(dlgType, title, "", text) { }
-        public DlgVM(DlgTypeEnum dlgType, string title, System.Windows.Controls.UserControl textView)
+        public DlgVM(DlgTypeEnum dlgType, string title, UserControl textView)
             : this(dlgType, title, "")
         {
             TextView = textView;
@@ -83,21 +83,21 @@ namespace Melvitia.Setup.VM.Dialogs
         {
             OKCmd = new RelayCommand(delegate (object o)
             {
-                OnClose(new EnterPwdDlgReturnObject()
+                OnClose(new DlgReturnObject()
                 {
                     Result = DlgReturnEnum.OK,
                 });
             });
             YesCmd = new RelayCommand(delegate (object o)
             {
-                OnClose(new EnterPwdDlgReturnObject()
+                OnClose(new DlgReturnObject()
                 {
                     Result = DlgReturnEnum.Yes,
                 });
             });
             NoCmd = new RelayCommand(delegate (object o)
             {
-                OnClose(new EnterPwdDlgReturnObject()
+                OnClose(new DlgReturnObject()
                 {
                     Result = DlgReturnEnum.No,
                 });

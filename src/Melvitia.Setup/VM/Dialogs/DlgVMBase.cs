@@ -1,6 +1,8 @@
+using Melvitia.GUICompoment.MVVMCommon;
+
 namespace Melvitia.Setup.VM.Dialogs
 {
-    public class DlgVMBase : Melvitia.GUICompoment.MVVMCommon.ViewModelBase
+    public class DlgVMBase : ViewModelBase
     {
         public CloseDlgDelegate CloseDlg { get; set; }
 
@@ -35,12 +37,12 @@ namespace Melvitia.Setup.VM.Dialogs
         public string User { get { return user; } set { user = value; OnPropertyChanged(nameof(User)); } }
         public string UserDetail { get { return userDetail; } set { userDetail = value; OnPropertyChanged(nameof(UserDetail)); } }
 
-        public GUICompoment.MVVMCommon.RelayCommand OKCmd { get; private set; }
-        public GUICompoment.MVVMCommon.RelayCommand CancelCmd { get; private set; }
+        public RelayCommand OKCmd { get; private set; }
+        public RelayCommand CancelCmd { get; private set; }
 
         void InitCmds()
         {
-            OKCmd = new GUICompoment.MVVMCommon.RelayCommand(delegate (object o)
+            OKCmd = new RelayCommand(delegate (object o)
             {
                 OnClose(new EnterPwdDlgReturnObject()
                 {
@@ -48,7 +50,7 @@ namespace Melvitia.Setup.VM.Dialogs
                     Password = Password,
                 });
             });
-            CancelCmd = new GUICompoment.MVVMCommon.RelayCommand(delegate (object o)
+            CancelCmd = new RelayCommand(delegate (object o)
             {
                 OnClose(new EnterPwdDlgReturnObject()
                 {

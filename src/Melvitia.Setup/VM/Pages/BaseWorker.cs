@@ -22,7 +22,7 @@ namespace Melvitia.Setup.VM.Pages
         {
             try
             {
-                System.Threading.Thread.CurrentThread.CurrentUICulture = Melvitia.Setup.VM.LanguageGlob.SelectedCulture;
+                System.Threading.Thread.CurrentThread.CurrentUICulture = LanguageGlob.SelectedCulture;
                 DoWorker(sender, e);
             }
             catch (Exception ex)

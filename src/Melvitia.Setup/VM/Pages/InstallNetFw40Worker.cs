@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO;
 
 namespace Melvitia.Setup.VM.Pages
 {
@@ -11,7 +10,7 @@ namespace Melvitia.Setup.VM.Pages
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
             processStartInfo.CreateNoWindow = true;
             processStartInfo.UseShellExecute = false;
-            processStartInfo.FileName = Path.Combine(@"", @"DotNetFramework40\Setup.exe");
+            processStartInfo.FileName = @"DotNetFramework40\Setup.exe";
             processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             processStartInfo.Arguments = @"/x86 /x64 /passive /showfinalerror /norestart";
             using (Process process = Process.Start(processStartInfo))

@@ -1,13 +1,15 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Controls;
+using Melvitia.GUICompoment.MVVMCommon;
+using Melvitia.Setup.VM.Dialogs;
 
 namespace Melvitia.Setup.VM.Pages
 {
-    public abstract class PageVMBase : Melvitia.GUICompoment.MVVMCommon.ViewModelBase
+    public abstract class PageVMBase : ViewModelBase
     {
-        public Setup.VM.MainWindowVM mainWindowVM;
-        public PageVMBase(Setup.VM.MainWindowVM mainWindowVM)
+        public MainWindowVM mainWindowVM;
+        public PageVMBase(MainWindowVM mainWindowVM)
         {
             this.mainWindowVM = mainWindowVM;
             Steps = new List<StepInfo>();
@@ -30,23 +32,23 @@ namespace Melvitia.Setup.VM.Pages
 
         public UserControl View { get; protected set; }
 
-        protected void DoAsynchBaseWorkerCompleted(Setup.VM.Pages.BaseWorker worker)
+        protected void DoAsynchBaseWorkerCompleted(BaseWorker worker)
         {
             DoAsynchBaseWorkerCompleted(worker, BaseWorkerCompleted);
         }
 
-        protected void DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(Setup.VM.Pages.BaseWorker worker)
+        protected void DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(BaseWorker worker)
         {
             DoAsynchBaseWorkerCompleted(worker, BaseWorkerCompletedFinallyCallsOnEnter);
         }
 
-        protected void DoAsynchBaseWorkerCompleted(Setup.VM.Pages.BaseWorker worker, RunWorkerCompletedEventHandler workerCompleted)
+        protected void DoAsynchBaseWorkerCompleted(BaseWorker worker, RunWorkerCompletedEventHandler workerCompleted)
         {
             mainWindowVM.IncBusyCounter();
             mainWindowVM.StepProgress = 0;
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += new DoWorkEventHandler(worker.Worker);
-            bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerCompleted);
+            bw.DoWork += worker.Worker;
+            bw.RunWorkerCompleted += workerCompleted;
             bw.RunWorkerAsync(this);
         }
 
@@ -55,7 +57,7 @@ namespace Melvitia.Setup.VM.Pages
             BaseWorker baseWorker = e.Result as BaseWorker;
             if (baseWorker.ExceptionOccured)
             {
-                mainWindowVM.ShowDialog(Setup.VM.Dialogs.DlgTypeEnum.Error, Setup.LocalStr.Error, baseWorker.ExceptionMsg);
+                mainWindowVM.ShowDialog(DlgTypeEnum.Error, LocalStr.Error, baseWorker.ExceptionMsg);
             }
         }
 
@@ -84,6 +86,6 @@ namespace Melvitia.Setup.VM.Pages
             }
         }
 
-        public string CdbName { get { return Melvitia.Setup.Rebranding.Rebranding.Instance.Source.CdbName; } }
+        public string CdbName { get { return Rebranding.Rebranding.Instance.Source.CdbName; } }
     }
 }

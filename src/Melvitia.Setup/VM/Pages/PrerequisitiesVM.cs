@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using Melvitia.GUICompoment.MVVMCommon;
 using Microsoft.Win32;
 
@@ -7,17 +8,17 @@ namespace Melvitia.Setup.VM.Pages
     public class PrerequisitiesVM : WizardPageVM
     {
         bool isNetFw40;
-        string netFw40Task = Setup.LocalStr.NETFramework40;
+        string netFw40Task = LocalStr.NETFramework40;
         
-        public PrerequisitiesVM(Setup.VM.MainWindowVM mainWindowVM)
+        public PrerequisitiesVM(MainWindowVM mainWindowVM)
             : base(mainWindowVM)
         {
-            View = new Melvitia.Setup.Views.Pages.PrerequisitiesPageView();
+            View = new Views.Pages.PrerequisitiesPageView();
             View.DataContext = this;
             InitCmds();
         }
 
-        public override string PageTitle { get { return Setup.LocalStr.Prerequisities; } }
+        public override string PageTitle { get { return LocalStr.Prerequisities; } }
         public override bool CanMoveNext { get { return IsNetFw40; } }
 
         public override void OnEnter()
@@ -29,13 +30,12 @@ namespace Melvitia.Setup.VM.Pages
             finally
             {
                 Steps.Clear();
-                StepInfo si = new StepInfo()
+                Steps.Add(new StepInfo()
                 {
                     Task = NetFw40Task,
-                    Result = IsNetFw40 ? Setup.LocalStr.Installed : Setup.LocalStr.NotInstalled,
+                    Result = IsNetFw40 ? LocalStr.Installed : LocalStr.NotInstalled,
                     SuccDone = IsNetFw40
-                };
-                Steps.Add(si);
+                });
             }
         }
 
@@ -101,8 +101,7 @@ namespace Melvitia.Setup.VM.Pages
             OnEnter();
             if (!IsNetFw40)
             {
-                InstallNetFw40Worker installNetFw40Worker = new InstallNetFw40Worker();
-                installNetFw40Worker.DoWorker(null, new System.ComponentModel.DoWorkEventArgs(this));
+                new InstallNetFw40Worker().DoWorker(null, new DoWorkEventArgs(this));
                 OnEnter();
             }
         }

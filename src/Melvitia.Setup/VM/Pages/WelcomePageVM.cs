@@ -21,17 +21,17 @@ namespace Melvitia.Setup.VM.Pages
 
         WhatToDoEnum whatToDo;
 
-        public WelcomePageVM(Setup.VM.MainWindowVM mainWindowVM)
+        public WelcomePageVM(MainWindowVM mainWindowVM)
             : base(mainWindowVM)
         {
-            View = new Melvitia.Setup.Views.Pages.WelcomePageView();
+            View = new Views.Pages.WelcomePageView();
             View.DataContext = this;
             InitCmds();
         }
 
         public override string PageTitle
         {
-            get { return Setup.LocalStr.Welcome; }
+            get { return LocalStr.Welcome; }
         }
         public override bool MoveNextBtnVisible { get { return true; } }
         public override bool CanMoveNext { get { return true; } }

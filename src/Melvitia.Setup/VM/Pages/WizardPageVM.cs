@@ -2,7 +2,7 @@ namespace Melvitia.Setup.VM.Pages
 {
     public abstract class WizardPageVM : PageVMBase
     {
-        public WizardPageVM(Setup.VM.MainWindowVM mainWindowVM)
+        public WizardPageVM(MainWindowVM mainWindowVM)
             : base(mainWindowVM)
         {
         }
@@ -12,7 +12,7 @@ namespace Melvitia.Setup.VM.Pages
 
         public override bool OnMoveNext(bool success)
         {
-            mainWindowVM.Parameters.PageResults.Add(new Setup.VM.PageResult()
+            mainWindowVM.Parameters.PageResults.Add(new PageResult()
             {
                 PageTitle = this.PageTitle,
                 Steps = this.Steps,
