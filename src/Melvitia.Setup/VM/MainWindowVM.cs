@@ -18,9 +18,9 @@ namespace Melvitia.Setup.VM
 {
     public class MainWindowVM : ViewModelBase
     {
-        public MainWindowVM(Window Window)
+        public MainWindowVM(Window window)
         {
-            this.Window = Window;
+            Window = window;
             InitPars = new InitialParameters();
             Parameters = new Parameters();
             SetWelcomePage();
@@ -124,7 +124,7 @@ namespace Melvitia.Setup.VM
                                 {
                                     case WelcomePageVM.WhatToDoEnum.FullAuto:
                                         (CurrentPageVM as InitWizardPageVM).InitWizType = InitWizardPageVM.InitWizTypeEnum.GenPwdsAutomatically;
-                                        Start(wpvm.WhatToDo == WelcomePageVM.WhatToDoEnum.FullAuto);
+                                        Start(true);
                                         break;
                                     case WelcomePageVM.WhatToDoEnum.AutoWithEnteringPwds:
                                         (CurrentPageVM as InitWizardPageVM).InitWizType = InitWizardPageVM.InitWizTypeEnum.EnterPasswords;
@@ -137,7 +137,7 @@ namespace Melvitia.Setup.VM
                         break;
                     case WelcomePageVM.WhatToDoEnum.Manual:
                         {
-                            (CurrentPageVM) = (PageVMBase)Activator.CreateInstance(typeof(ManualPageVM), new object[] { this });
+                            CurrentPageVM = new ManualPageVM(this);
                         }
                         break;
                     default:
@@ -228,10 +228,10 @@ namespace Melvitia.Setup.VM
 
         public void DoAuto(object sender, DoWorkEventArgs e)
         {
-            System.Threading.Thread.CurrentThread.CurrentUICulture = LanguageGlob.SelectedCulture;
+            Thread.CurrentThread.CurrentUICulture = LanguageGlob.SelectedCulture;
             Parameters.SuccCompleted = false;
             bool goingToNext = true;
-            while ((pageInfos.IndexOf(PageInfos.First(x => x.VMType == CurrentPageVM.GetType())) < pageInfos.Count - 1) & goingToNext)
+            while ((pageInfos.IndexOf(PageInfos.First(x => x.VMType == CurrentPageVM.GetType())) < pageInfos.Count - 1) && goingToNext)
             {
                 string pageTitle = CurrentPageVM.PageTitle;
                 AutoStepInfo = String.Format(LocalStr.FMT_StepX1InProgress, pageTitle);
@@ -245,7 +245,7 @@ namespace Melvitia.Setup.VM
                     Parameters.ExcMsg = string.Format(LocalStr.FMT_PerformingActionsFailedOnPageX1FailedX2, pageTitle, runAutoExc.Message);
                     goingToNext = false;
                 }
-                if (!(bool)Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Func<bool, bool>((x) => OnMoveNextFromWiz(x)), goingToNext))
+                if (!(bool)Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Func<bool, bool>(OnMoveNextFromWiz), goingToNext))
                 {
                     if (goingToNext)
                         Parameters.ExcMsg = string.Format(LocalStr.FMT_CanNotMoveToNextPageNotAllStepsDoneOnPageX1, pageTitle);
@@ -290,7 +290,7 @@ namespace Melvitia.Setup.VM
             PageInfos = null;
             CurrentPageInfo = null;
             if (welcomePageVM == null)
-                welcomePageVM = (WelcomePageVM)Activator.CreateInstance(typeof(WelcomePageVM), new object[] { this });
+                welcomePageVM = new WelcomePageVM(this);
             CurrentPageVM = welcomePageVM;
         }
 
