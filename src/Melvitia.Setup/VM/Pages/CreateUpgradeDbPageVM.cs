@@ -60,7 +60,7 @@ namespace Melvitia.Setup.VM.Pages
 
     public void UpdateDependedProperties()
     {
-      OnPropertyChanged("CanCreateDb");
+      OnPropertyChanged("CanCreateUpgradeDb");
       OnPropertyChanged("CanCreateReader");
       OnPropertyChanged("CanCreateReaderExtra");
       OnPropertyChanged("CanCreateWriter");
@@ -74,7 +74,7 @@ namespace Melvitia.Setup.VM.Pages
     public bool DbExistsButProblemAndCanNotContinueWizard
     {
       get { return dbExistsButProblemAndCanNotContinueWizard; }
-      set { dbExistsButProblemAndCanNotContinueWizard = value; OnPropertyChanged("DbExistsButProblem"); UpdateDependedProperties(); }
+      set { dbExistsButProblemAndCanNotContinueWizard = value; OnPropertyChanged("DbExistsButProblemAndCanNotContinueWizard"); UpdateDependedProperties(); }
     }
     public bool DbIsOfOldDbApiVersion { get { return dbIsOfOldDbApiVersion; } set { dbIsOfOldDbApiVersion = value; OnPropertyChanged("DbIsOfOldDbApiVersion"); UpdateDependedProperties(); } }
 
@@ -392,7 +392,7 @@ namespace Melvitia.Setup.VM.Pages
 
               if (instDataPath != null && instLogFolder == null)
               {
-                instLogFolder = string.Copy(instDataPath);
+                instLogFolder = instDataPath;
               }
 
               if (instDataPath == null || instLogFolder == null)
@@ -481,7 +481,7 @@ namespace Melvitia.Setup.VM.Pages
                 sbCmd.AppendLine(s);
               }
               lineNum++;
-              vm.mainWindowVM.StepProgress = (int)((double)lineNum / (double)lineCnt * 100);
+              vm.mainWindowVM.StepProgress = (int)((double)lineNum / lineCnt * 100);
             }
             strCmd = sbCmd.ToString().Trim();
             if (strCmd != string.Empty)
@@ -744,7 +744,7 @@ namespace Melvitia.Setup.VM.Pages
                 throw new Exception(string.Format(LocalStr.FMT_PasswordforaccountX1wasnotentered, userStr));
               }
 
-              (new RecheckWorker()).DoWorker(null, new DoWorkEventArgs(vm));
+              new RecheckWorker().DoWorker(null, new DoWorkEventArgs(vm));
               state = StateEnum.Start;
               break;
 
@@ -754,7 +754,7 @@ namespace Melvitia.Setup.VM.Pages
               string createUserCmd = string.Format(sqlCreateUserCmdFormat, userStr, userPwd == null ? null : userPwd.Replace("'", "''"), Rebranding.Rebranding.Instance.Source.DatabaseName);
               cdb2.ExecuteStoreCommand(createUserCmd, true);
 
-              (new RecheckWorker()).DoWorker(null, new DoWorkEventArgs(vm));
+              new RecheckWorker().DoWorker(null, new DoWorkEventArgs(vm));
               state = StateEnum.End;
               break;
 

@@ -21,7 +21,7 @@ namespace Melvitia.Setup.VM.Pages {
             private static readonly string WAITING_FOR_SQLSRV_INSTALL = LocalStr.WaitingforSQLServerinstallation;
 
             public override void DoWorker(object sender, System.ComponentModel.DoWorkEventArgs e) {
-                InstallSqlSrvPageVM vm = ((InstallSqlSrvPageVM)e.Argument);
+                InstallSqlSrvPageVM vm = (InstallSqlSrvPageVM)e.Argument;
 
                 try {
                     #region === INITIALIZE PARAMETERS ===
@@ -157,12 +157,8 @@ namespace Melvitia.Setup.VM.Pages {
                         return;
                     }
 
-                    ConnPars connPars;
-                    Cdb cdb;
-                    CheckConnectionToSqlServerResultEnum result;
-                    connPars = new ConnPars() { ServerType = ServerTypeEnum.SqlServer, OSAuth = false, Server = $"127.0.0.1,{vm.InstanceInfo.Port}", User = "sa", Password = vm.SaPwd };
-                    cdb = new Cdb(connPars);
-                    result = cdb.CheckConnectionToSqlServer();
+                    ConnPars connPars = new ConnPars() { ServerType = ServerTypeEnum.SqlServer, OSAuth = false, Server = $"127.0.0.1,{vm.InstanceInfo.Port}", User = "sa", Password = vm.SaPwd };
+                    CheckConnectionToSqlServerResultEnum result = new Cdb(connPars).CheckConnectionToSqlServer();
 
                     if (result == CheckConnectionToSqlServerResultEnum.Ok) {
                         vm.IsSaPwdKnown = true;
@@ -237,7 +233,7 @@ namespace Melvitia.Setup.VM.Pages {
                 const string INSTALLER_FOLDER_NAME = "SQLEXPR2022x64_ExpressAdv_ENU";
                 const string INSTALLER_CONFIG_FILE_NAME = "ConfigurationFile.ini";
 
-                InstallSqlSrvPageVM vm = ((InstallSqlSrvPageVM)e.Argument);
+                InstallSqlSrvPageVM vm = (InstallSqlSrvPageVM)e.Argument;
 
 
                 //--- INSTALLATION ITSELF ---
@@ -272,7 +268,7 @@ namespace Melvitia.Setup.VM.Pages {
 
         public class ConfigureWorker : BaseWorker {
             public override void DoWorker(object sender, System.ComponentModel.DoWorkEventArgs e) {
-                InstallSqlSrvPageVM vm = ((InstallSqlSrvPageVM)e.Argument);
+                InstallSqlSrvPageVM vm = (InstallSqlSrvPageVM)e.Argument;
 
                 //--- Stop service ---
                 ServiceHelper.StartStopService(vm.InstanceInfo.ServiceProgName, "SQL Server", ServiceControlEnum.Stop);
@@ -286,28 +282,25 @@ namespace Melvitia.Setup.VM.Pages {
 
                     //--- Port/Dynamic Port - set new port, if the current port is invalid, delete dynamic port ---
                     using (RegistryKey instanceTcpIpAllKey = rk64bit.OpenSubKey($@"SOFTWARE\Microsoft\Microsoft SQL Server\{vm.InstanceInfo.RegKeyName}\MSSQLServer\SuperSocketNetLib\Tcp\IPAll", true)) {
-                        int tmpPort;
-
                         instanceTcpIpAllKey.SetValue("TcpDynamicPorts", "");
 
-                        tmpPort = vm.InstanceInfo.Port;
-                        bool portIsOk;
-                        portIsOk = Consts.SQLSERVER_POSSIBLE_PORTS.Any(x => x == tmpPort);
+                        int port = vm.InstanceInfo.Port;
+                        bool portIsOk = Consts.SQLSERVER_POSSIBLE_PORTS.Any(x => x == port);
                         if (portIsOk) {
-                            portIsOk = !vm.InstanceInfos.Any(item => item.Port == tmpPort && item != vm.InstanceInfo);  //is not same port assigned to another instance
+                            portIsOk = !vm.InstanceInfos.Any(item => item.Port == port && item != vm.InstanceInfo);  //is not same port assigned to another instance
                         }
                         if (portIsOk) {
-                            portIsOk = !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(item => item.Port == tmpPort);  //is not same port occuppied by some application
+                            portIsOk = !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(item => item.Port == port);  //is not same port occuppied by some application
                         }
 
 
                         if (!portIsOk) {
                             int[] otherSqlSrvsPorts = vm.InstanceInfos.Where(x => x.Port != vm.InstanceInfo.Port).Select(x => x.Port).ToArray();
                             int[] availPorts = Consts.SQLSERVER_POSSIBLE_PORTS.Where(x => !otherSqlSrvsPorts.Any(y => y == x)).ToArray();
-                            tmpPort = CommonHelper.GetAvailPort(availPorts);
+                            port = CommonHelper.GetAvailPort(availPorts);
                         }
 
-                        instanceTcpIpAllKey.SetValue("TcpPort", tmpPort.ToString(), RegistryValueKind.String);
+                        instanceTcpIpAllKey.SetValue("TcpPort", port.ToString(), RegistryValueKind.String);
                     }
                 }
 
@@ -318,7 +311,7 @@ namespace Melvitia.Setup.VM.Pages {
 
         public class StartServiceWorker : BaseWorker {
             public override void DoWorker(object sender, System.ComponentModel.DoWorkEventArgs e) {
-                InstallSqlSrvPageVM vm = ((InstallSqlSrvPageVM)e.Argument);
+                InstallSqlSrvPageVM vm = (InstallSqlSrvPageVM)e.Argument;
                 ServiceHelper.StartStopService(vm.InstanceInfo.ServiceProgName, "SQL Server", ServiceControlEnum.Start);
             }
         }
@@ -399,7 +392,7 @@ namespace Melvitia.Setup.VM.Pages {
             get { return cdbInstanceFoundButNotSupported; }
             set {
                 cdbInstanceFoundButNotSupported = value;
-                OnPropertyChanged("IsVerSupported");
+                OnPropertyChanged(nameof(CdbInstanceFoundButNotSupported));
                 UpdateDependedProperties();
             }
         }
@@ -543,9 +536,9 @@ namespace Melvitia.Setup.VM.Pages {
         }
 
         private void SetSaPwd() {
-            string tmp;
-            if (mainWindowVM.ShowPasswordDialog(SaPwd, "sa", LocalStr.databaseadministrator, out tmp)) {
-                SaPwd = tmp;
+            string pwd;
+            if (mainWindowVM.ShowPasswordDialog(SaPwd, "sa", LocalStr.databaseadministrator, out pwd)) {
+                SaPwd = pwd;
                 SaPwdWasSet = true;
             } else {
                 SaPwdWasSet = false;

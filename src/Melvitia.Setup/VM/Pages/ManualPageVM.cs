@@ -2,7 +2,6 @@ using Melvitia.GUICompoment.MVVMCommon;
 using Melvitia.Setup.Common;
 using Melvitia.Setup.Views.Pages;
 using System.Diagnostics;
-using System.IO;
 
 namespace Melvitia.Setup.VM.Pages {
     public class ManualPageVM : PageVMBase {
@@ -29,7 +28,7 @@ namespace Melvitia.Setup.VM.Pages {
 
         private void InitCmds() {
             MssqlCmd = new RelayCommand(o => {
-                Run($"SQLEXPR2022x64_ExpressAdv_ENU\\SETUP.exe");
+                Run(@"SQLEXPR2022x64_ExpressAdv_ENU\SETUP.exe");
             });
             CdbCmd = new RelayCommand(o => {
                 Run(@"SYSTEM\MelvitiaDatabase.exe");
@@ -45,7 +44,7 @@ namespace Melvitia.Setup.VM.Pages {
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
-                psi.FileName = Path.Combine("", filename);
+                psi.FileName = filename;
                 using (Process process = Process.Start(psi)) {
                     process.WaitForExit();
                 }
