@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using Melvitia.GUICompoment.MVVMCommon;
 using Melvitia.Setup.Common;
 using Melvitia.Setup.Views.Pages;
-using Melvitia.Setup.VM;
 using System.IO;
 
 namespace Melvitia.Setup.VM.Pages
@@ -348,8 +347,7 @@ namespace Melvitia.Setup.VM.Pages
                                 if(Int32.TryParse((string)k.GetValue(key), out newPort))
                                 {
                                     newPort = CommonHelper.GetAvailPort(new int[] { newPort });
-                                    if(possiblePorts.Any(x => x == newPort)) taken = true;
-                                    else taken = false;
+                                    taken = possiblePorts.Any(x => x == newPort);
                                 }
                             }
                         }
@@ -606,25 +604,18 @@ namespace Melvitia.Setup.VM.Pages
                 finally
                 {
                     vm.Steps.Clear();
-                    StepInfo sp;
-
-                    sp = new StepInfo()
+                    vm.Steps.Add(new StepInfo()
                     {
                         Task = vm.SoapSrvTask, Result = vm.SoapSrvText, SuccDone = vm.isSoapSrvPrepared
-                    };
-                    vm.Steps.Add(sp);
-
-                    sp = new StepInfo()
+                    });
+                    vm.Steps.Add(new StepInfo()
                     {
                         Task = vm.DatalinkSvcTask, Result = vm.DatalinkSvcText, SuccDone = vm.IsDatalinkSvcPrepared
-                    };
-                    vm.Steps.Add(sp);
-
-                    sp = new StepInfo()
+                    });
+                    vm.Steps.Add(new StepInfo()
                     {
                         Task = vm.AlrmNtfrTask, Result = vm.AlrmNtfrSvcText, SuccDone = vm.IsAlrmNtfrSvcPrepared
-                    };
-                    vm.Steps.Add(sp);
+                    });
                 }
             }
         }

@@ -104,7 +104,7 @@ namespace Melvitia.Setup.VM.Pages
                 sbConfigurationInfo.AppendLine(string.Format("Access by instance name from localhost: {0}", String.Format("{0}\\{1}", "127.0.0.1", pars.InstanceInfo.Name)));
                 sbConfigurationInfo.AppendLine(string.Format("Direct access using port from localhost: {0}", String.Format("{0},{1}", "127.0.0.1", pars.InstanceInfo.Port)));
                 if (!pars.SaPwdSetNotVerified)
-                    sbConfigurationInfo.AppendLine(string.Format("Database administrator user \"sa\" password was not set or created!"));
+                    sbConfigurationInfo.AppendLine("Database administrator user \"sa\" password was not set or created!");
                 else
                     sbConfigurationInfo.AppendLine(string.Format("Database administrator user: {0} password: {1}{2}", "sa", pars.SaPwd, pars.SaPwdSetAndVerified ? "" : " ...not verified!"));
                 sbConfigurationInfo.AppendLine();
@@ -143,7 +143,7 @@ namespace Melvitia.Setup.VM.Pages
                 sbConfigurationInfo.AppendLine(string.Format("Database: {0}", Consts.DATABASE));
                 sbConfigurationInfo.AppendLine();
 
-                sbConfigurationInfo.AppendLine(string.Format("Connection parameters for programs which inserts data into database (from localhost)"));
+                sbConfigurationInfo.AppendLine("Connection parameters for programs which inserts data into database (from localhost)");
                 sbConfigurationInfo.AppendLine("Program for Measuring systems, Program for Dataloggers, Melvitia Vision, SOAP Service, Datalink Service, Alarm Notifier Service");
                 sbConfigurationInfo.AppendLine("--------------------------------------------------");
                 sbConfigurationInfo.AppendLine("Server type: Microsoft SQL Server 2005 (or higher)");
@@ -216,7 +216,7 @@ namespace Melvitia.Setup.VM.Pages
             {
                 SaveFileDialog sfd = new SaveFileDialog();
                 sfd.Title = LocalStr.GeneratePDFreporttofile;
-                sfd.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal); ;
+                sfd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 sfd.Filter = LocalStr.DLG_FILTER_PDFfiles;
                 sfd.FilterIndex = 1;
                 sfd.CheckFileExists = false;
@@ -225,7 +225,7 @@ namespace Melvitia.Setup.VM.Pages
                 if(res == true)
                 {
                     if (System.IO.File.Exists(sfd.FileName))
-                        mainWindowVM.ShowDialog(DlgTypeEnum.Information, string.Format(LocalStr.SelectedFileAlreadyExistsCannotContinue), sfd.FileName);
+                        mainWindowVM.ShowDialog(DlgTypeEnum.Information, LocalStr.SelectedFileAlreadyExistsCannotContinue, sfd.FileName);
                     else
                         try
                         {

@@ -106,15 +106,12 @@ namespace Melvitia.Setup.VM.Pages
 
         public override void RunAuto()
         {
-            CheckerWorker checkerWorker = new CheckerWorker();
-            checkerWorker.DoWorker(this, new DoWorkEventArgs(this));
+            new CheckerWorker().DoWorker(this, new DoWorkEventArgs(this));
             if (CanConfigureFirewall)
             {
-                AddRulesWorker addRulesWorker = new AddRulesWorker();
-                addRulesWorker.DoWorker(this, new DoWorkEventArgs(this));
+                new AddRulesWorker().DoWorker(this, new DoWorkEventArgs(this));
 
-                checkerWorker = new CheckerWorker();
-                checkerWorker.DoWorker(this, new DoWorkEventArgs(this));
+                new CheckerWorker().DoWorker(this, new DoWorkEventArgs(this));
             }
         }
 
@@ -140,7 +137,7 @@ namespace Melvitia.Setup.VM.Pages
                     frpVM.IsFirewallConfigured = false;
                     frpVM.FirewallConfiguredText = LocalStr.Notconfigured;
 
-                    if (!Firewall.IsRuleSet(FirewallRulesBaseWorker.SOAPSVC_PORT_RULE_NAME, Firewall.ProtocolEnum.Tcp, frpVM.mainWindowVM.Parameters.SoapSvcPort))
+                    if (!Firewall.IsRuleSet(SOAPSVC_PORT_RULE_NAME, Firewall.ProtocolEnum.Tcp, frpVM.mainWindowVM.Parameters.SoapSvcPort))
                         return;
                     if (!Firewall.IsRuleSet(SOAPSVC_SSL_PORT_RULE_NAME, Firewall.ProtocolEnum.Tcp, frpVM.mainWindowVM.Parameters.SoapSvcSslPort))
                         return;
@@ -154,7 +151,7 @@ namespace Melvitia.Setup.VM.Pages
 
                     if (!Firewall.IsRuleSet(SQLSRV_PORT_RULE_NAME, Firewall.ProtocolEnum.Tcp, frpVM.mainWindowVM.Parameters.InstanceInfo.Port))
                         return;
-                    if (!Firewall.IsRuleSet(FirewallRulesBaseWorker.SQLSRVBROWSER_PORT_RULE_NAME, Firewall.ProtocolEnum.Udp, 1434))
+                    if (!Firewall.IsRuleSet(SQLSRVBROWSER_PORT_RULE_NAME, Firewall.ProtocolEnum.Udp, 1434))
                         return;
                     frpVM.IsFirewallConfigured = true;
                     frpVM.FirewallConfiguredText = LocalStr.Configured;
@@ -164,8 +161,7 @@ namespace Melvitia.Setup.VM.Pages
                 finally
                 {
                     frpVM.Steps.Clear();
-                    StepInfo si = new StepInfo() { Task = frpVM.FirewallConfiguredTask, Result = frpVM.FirewallConfiguredText, SuccDone = frpVM.IsFirewallConfigured };
-                    frpVM.Steps.Add(si);
+                    frpVM.Steps.Add(new StepInfo() { Task = frpVM.FirewallConfiguredTask, Result = frpVM.FirewallConfiguredText, SuccDone = frpVM.IsFirewallConfigured });
                 }
             }
         }
@@ -182,7 +178,7 @@ namespace Melvitia.Setup.VM.Pages
                 Firewall.RemoveRule(DATALINKSVC_DIAGPORT_RULE_NAME); 
                 Firewall.RemoveRule(ALRMNTFRSVC_PORT_RULE_NAME);
                 Firewall.RemoveRule(SQLSRV_PORT_RULE_NAME);
-                Firewall.RemoveRule(FirewallRulesBaseWorker.SQLSRVBROWSER_PORT_RULE_NAME);
+                Firewall.RemoveRule(SQLSRVBROWSER_PORT_RULE_NAME);
 
                 Firewall.AddRule(SOAPSVC_PORT_RULE_NAME, Firewall.ProtocolEnum.Tcp, frpVM.mainWindowVM.Parameters.SoapSvcPort);
                 Firewall.AddRule(SOAPSVC_SSL_PORT_RULE_NAME, Firewall.ProtocolEnum.Tcp, frpVM.mainWindowVM.Parameters.SoapSvcSslPort);

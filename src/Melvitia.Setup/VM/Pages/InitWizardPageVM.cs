@@ -87,7 +87,7 @@ namespace Melvitia.Setup.VM.Pages
 
         public override bool StartBtnVisible => true;
         
-        public override bool MoveNextBtnVisible => System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), x => x.Contains("detail"));
+        public override bool MoveNextBtnVisible => Environment.GetCommandLineArgs().Any(x => x.Contains("detail"));
         
         public override bool CanMoveNext => true;
 
@@ -139,9 +139,9 @@ namespace Melvitia.Setup.VM.Pages
             {
                 var pwdString = Membership.GeneratePassword(5, 0);
                 //remove special characters
-                pwdString = Regex.Replace(pwdString, "[^a-zA-Z0-9]", m => "");
+                pwdString = Regex.Replace(pwdString, "[^a-zA-Z0-9]", "");
                 //remove confusing characters
-                pwdString = Regex.Replace(pwdString, "[Il]", m => "");
+                pwdString = Regex.Replace(pwdString, "[Il]", "");
                 res += pwdString;
             }
             return res.Substring(0, length);

@@ -167,7 +167,7 @@ namespace Melvitia.Setup.VM.Pages
             }
         }
         //--------------------------------------------------------------------
-        #region InstalDbmDbvWorker class
+        #region InstallDbmDbvWorker class
 
         public class InstallDbmDbvWorker : BaseWorker
         {
@@ -182,7 +182,7 @@ namespace Melvitia.Setup.VM.Pages
                 si.CreateNoWindow = true;
                 si.UseShellExecute = false;
                 si.FileName = Path.Combine(SetupRoot.HomeDir, @"SYSTEM\MelvitiaDatabase.exe");
-                si.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                si.WindowStyle = ProcessWindowStyle.Hidden;
                 si.Arguments = @"/silent /components=""installmanager,installviewer"" /tasks=""desktopicon"" /nocancel /norestart /lang=""en""";
 
                 using (Process p = Process.Start(si))
@@ -248,7 +248,7 @@ namespace Melvitia.Setup.VM.Pages
             }
         }
         //--------------------------------------------------------------------
-        #endregion InstalDbmDbvWorker class
+        #endregion InstallDbmDbvWorker class
         //--------------------------------------------------------------------
         #region  ConfigureDbmDbvWorker class
         public class ConfigureDbmDbvWorker : BaseWorker
@@ -299,8 +299,7 @@ namespace Melvitia.Setup.VM.Pages
             (
                 (o) =>
                 {
-                    var worker = new InstallDbmDbvWorker();
-                    DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(worker);
+                    DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(new InstallDbmDbvWorker());
                 },
                 (o) =>
                 {
@@ -311,8 +310,7 @@ namespace Melvitia.Setup.VM.Pages
             (
                 (o) =>
                 {
-                    var worker = new ConfigureDbmDbvWorker();
-                    DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(worker);
+                    DoAsynchBaseWorkerCompletedFinallyCallsOnEnter(new ConfigureDbmDbvWorker());
                 },
                 (o) =>
                 {
@@ -331,16 +329,14 @@ namespace Melvitia.Setup.VM.Pages
             OnEnter();
             if (CanInstallDbmDbv)
             {
-                var worker = new InstallDbmDbvWorker();
-                worker.DoWorker(null, new DoWorkEventArgs(this));
+                new InstallDbmDbvWorker().DoWorker(null, new DoWorkEventArgs(this));
                 OnEnter();
             }
             if (!IsInstalledDbmDbv)
                 return;
             if (CanConfigureDbmDbv)
             {
-                var worker = new ConfigureDbmDbvWorker();
-                worker.DoWorker(null, new DoWorkEventArgs(this));
+                new ConfigureDbmDbvWorker().DoWorker(null, new DoWorkEventArgs(this));
                 OnEnter();
             }
         }
