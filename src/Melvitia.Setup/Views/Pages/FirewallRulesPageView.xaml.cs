@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace Melvitia.Setup.Views.Pages
 {
     /// <summary>
-    /// Логика взаимодействия для FirewallRulesPageView.xaml
+    /// Interaction logic for FirewallRulesPageView.xaml
     /// </summary>
     public partial class FirewallRulesPageView : UserControl
     {

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace Melvitia.Setup.Views.Pages
 {
     /// <summary>
-    /// Логика взаимодействия для WelcomePageView.xaml
+    /// Interaction logic for WelcomePageView.xaml
     /// </summary>
     public partial class WelcomePageView : UserControl
     {
