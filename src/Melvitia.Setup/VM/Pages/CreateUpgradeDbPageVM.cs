@@ -552,7 +552,7 @@ namespace Melvitia.Setup.VM.Pages
                                                                   {
                                                                     progress = 100;
                                                                   }
-                                                                  if (d > 0)
+                                                                  else if (d > 0)
                                                                   {
                                                                     progress = (int)d;
                                                                   }
@@ -592,7 +592,7 @@ namespace Melvitia.Setup.VM.Pages
                 {
                   progress = 100;
                 }
-                if (d > 0)
+                else if (d > 0)
                 {
                   progress = (int)d;
                 }
@@ -603,7 +603,7 @@ namespace Melvitia.Setup.VM.Pages
                 {
                   progress2 = 100;
                 }
-                if (d2 > 0)
+                else if (d2 > 0)
                 {
                   progress2 = (int)d2;
                 }
