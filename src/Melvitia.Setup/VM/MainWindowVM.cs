@@ -182,7 +182,7 @@ namespace Melvitia.Setup.VM
         {
             int index = pageInfos.IndexOf(PageInfos.First(x => x.VMType == CurrentPageVM.GetType()));
             if (index >= PageInfos.Count - 1)
-                new System.IndexOutOfRangeException("Out of pages range.");
+                throw new System.IndexOutOfRangeException("Out of pages range.");
             CurrentPageInfo = PageInfos[index + 1];
             CurrentPageVM = (PageVMBase)Activator.CreateInstance(CurrentPageInfo.VMType, new object[] { this });
         }
