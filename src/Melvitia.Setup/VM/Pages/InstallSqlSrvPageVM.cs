@@ -295,7 +295,7 @@ namespace Melvitia.Setup.VM.Pages {
 
 
                         if (!portIsOk) {
-                            int[] otherSqlSrvsPorts = vm.InstanceInfos.Where(x => x.Port != vm.InstanceInfo.Port).Select(x => x.Port).ToArray();
+                            int[] otherSqlSrvsPorts = vm.InstanceInfos.Where(x => x != vm.InstanceInfo).Select(x => x.Port).ToArray();
                             int[] availPorts = Consts.SQLSERVER_POSSIBLE_PORTS.Where(x => !otherSqlSrvsPorts.Any(y => y == x)).ToArray();
                             port = CommonHelper.GetAvailPort(availPorts);
                         }
